@@ -66,8 +66,8 @@ public class LauncherGameScreen : MonoBehaviour
     private AmazonDynamoDBClient dynamoClient;
     private readonly string[] fallbackNewsURL = new string[]
     {
-        "https://cdn.example/Launcher/WhatsNewImages/DWWA_Production_Placeholder.png",
-        "https://cdn.example/Launcher/WhatsNewImages/DWWA_PTR_Placeholder.png"
+        NORRIFEN.Util.CommandLineArgs.GetArg("-newsURI", "https://cdn.example/Launcher/WhatsNewImages/DWWA_Production_Placeholder.png"),
+        NORRIFEN.Util.CommandLineArgs.GetArg("-ptrNewsURI", "https://cdn.example/Launcher/WhatsNewImages/DWWA_PTR_Placeholder.png")
     };
 
     private DownloadInProgress downloadInProgress = null;

@@ -39,8 +39,8 @@ public static class MacOS {
     public static bool IsApplicationExecutable(string applicationPath) {
         try {
             Process process = Process.Start(new ProcessStartInfo() {
-                FileName = "test",
-                Arguments = $"-x ./ && echo true || echo false",
+                FileName = "/bin/sh",
+                Arguments = $"-c \"test -x ./ && echo true || echo false\"",
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 WorkingDirectory = $"{applicationPath}/Contents/MacOS/"

@@ -19,7 +19,7 @@ public class SelfUpdater : Singleton<SelfUpdater> {
     private static string UpdateZipPath = $"Updates/Latest.zip";
 
     private static string ApplicationUpdaterDownloadURI = $"https://cdn.launcher.example/Launcher/Updater/Mac/ApplicationUpdater";
-    private static string VersionDownloadURI = $"https://cdn.launcher.example/Launcher/Mac/RealityLauncher.version";
+    private static string VersionDownloadURI = CommandLineArgs.GetArg("-versionURI", $"https://cdn.launcher.example/Launcher/Mac/RealityLauncher.version");
     private static string LauncherDownloadURI = $"https://cdn.launcher.example/Launcher/Mac/RealityLauncher.zip";
     
     private string VersionText = "";
