@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 here=$(pwd)
 
-command -v mono >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel >/dev/null; }
+command -v mcs >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel >/dev/null; }
 [ -d stubs/services/node_modules ] || npm ci --prefix stubs/services --no-audit --no-fund >/dev/null
 
 export DYNAMO_PORT=${DYNAMO_PORT:-4567} CDN_PORT=${CDN_PORT:-4568}
