@@ -29,16 +29,20 @@ public static class Program
         BuildScene();
         while (Application.isPlaying)
         {
-            bool typed = lines.TryTake(out string line);
-            if (typed && line != "" && !Click(line))
-                Console.WriteLine($"No shown button '{line}'");
             Player.RunFrame();
-            if (typed)
+            if (lines.TryTake(out string line))
+            {
+                if (line != "" && !Click(line))
+                    Console.WriteLine($"No shown button '{line}'");
+                Player.RunFrame();
                 Console.Write(ScreenText());
-            if (lines.IsCompleted)
+            }
+            else if (lines.IsCompleted)
                 Application.Quit();
             Thread.Sleep(1000 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60));
         }
+        // The player's process ends here, whatever its download is doing.
+        Environment.Exit(0);
     }
 
     /// <summary> The launcher scene. Its root stays inactive while the fields are set, so Awake comes after, as in Unity. </summary>

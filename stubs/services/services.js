@@ -1,7 +1,7 @@
 // Stand-ins for the launcher's servers, both on 127.0.0.1: DynamoDB (the npm package dynalite), with the table
 // Production_BuildList seeded from builds.json, and the CDN (a static file server over cdn/), with each build's
 // zip made at start from the stand-in game bundle in the layout that its LauncherVersion unpacks.
-const fs = require('fs'), http = require('http'), path = require('path');
+const crypto = require('crypto'), fs = require('fs'), http = require('http'), path = require('path');
 const AdmZip = require('adm-zip'), dynalite = require('dynalite'), finalhandler = require('finalhandler'), serveStatic = require('serve-static');
 
 const dynamoPort = Number(process.env.DYNAMO_PORT || 4567), cdnPort = Number(process.env.CDN_PORT || 4568);
@@ -18,9 +18,12 @@ async function dynamo(action, body) {
 }
 
 // LauncherVersion 1 zips hold one top folder around the bundle; LauncherVersion 2 zips hold the bundle itself.
+// 4 MB of game data make the download last, so that its progress can be watched.
+const gameData = crypto.randomBytes(4 << 20);
 function makeZip(build, file) {
     const zip = new AdmZip(), top = build.LauncherVersion === 1 ? `DoctorWho-WorldsApart-${build.VersionNumber}/` : '';
     zip.addLocalFolder(path.join(__dirname, 'DoctorWho-WorldsApart.app'), `${top}DoctorWho-WorldsApart.app`);
+    zip.addFile(`${top}DoctorWho-WorldsApart.app/Contents/Resources/Data.bin`, gameData);
     fs.mkdirSync(path.dirname(file), { recursive: true });
     zip.writeZip(file);
 }
@@ -40,6 +43,19 @@ function makeZip(build, file) {
             makeZip(build, path.join(root, new URL(Item.MacDownloadPath.S).pathname));
     }
     const serve = serveStatic(root);
-    http.createServer((req, res) => serve(req, res, finalhandler(req, res))).listen(cdnPort, '127.0.0.1',
+    http.createServer((req, res) => {
+        const file = path.join(root, decodeURIComponent(new URL(req.url, cdn).pathname));
+        if (!file.endsWith('.zip') || !fs.existsSync(file))
+            return serve(req, res, finalhandler(req, res));
+        // Builds stream at 1 MB/s, as from a far server.
+        const data = fs.readFileSync(file);
+        res.writeHead(200, { 'Content-Type': 'application/zip', 'Content-Length': data.length });
+        let sent = 0;
+        const timer = setInterval(() => {
+            res.write(data.subarray(sent, sent += 128 << 10));
+            if (sent >= data.length) res.end(clearInterval(timer));
+        }, 125);
+        res.on('close', () => clearInterval(timer));
+    }).listen(cdnPort, '127.0.0.1',
         () => console.log(`services: ready (DynamoDB http://127.0.0.1:${dynamoPort}, CDN ${cdn})`));
 })().catch(error => { console.error(error); process.exit(1); });
