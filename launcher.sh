@@ -13,18 +13,19 @@ export DYNAMO_PORT=${DYNAMO_PORT:-4567} CDN_PORT=${CDN_PORT:-4568}
 export AWS_ENDPOINT_URL_DYNAMODB=http://127.0.0.1:$DYNAMO_PORT CDN=http://127.0.0.1:$CDN_PORT
 export PATH=$here/stubs/bin:$PATH
 
-node stubs/services/services.js > /tmp/reality-launcher-services.$$.log 2>&1 &
+log=$(mktemp)
+node stubs/services/services.js > "$log" 2>&1 &
 services=$!
-trap 'kill $services 2>/dev/null' EXIT
-until grep -q "services: ready" /tmp/reality-launcher-services.$$.log; do
-    kill -0 $services 2>/dev/null || { cat /tmp/reality-launcher-services.$$.log; exit 1; }
+trap 'kill $services 2>/dev/null; rm -f "$log"' EXIT
+until grep -q "services: ready" "$log"; do
+    kill -0 $services 2>/dev/null || { cat "$log"; exit 1; }
     sleep 0.2
 done
 
 case "${1:-start}" in
     start)
         shift || true
-        dotnet build example -nologo -v q -clp:ErrorsOnly
+        dotnet build example -nologo -v q
         mono example/bin/Debug/net48/RealityLauncher.Example.exe -versionURI "$CDN/Launcher/Mac/RealityLauncher.version" \
             -newsURI "$CDN/Launcher/WhatsNewImages/DWWA_Production_Placeholder.png" -ptrNewsURI "$CDN/Launcher/WhatsNewImages/DWWA_PTR_Placeholder.png" "$@" ;;
     test)

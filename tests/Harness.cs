@@ -77,13 +77,11 @@ sealed class Launcher : IDisposable
         }
     }
 
-    public static bool IsExecutable(string file) => Run("/bin/sh", $"-c 'test -x \"{file}\"'") == 0;
-
-    public static int Run(string file, string arguments)
+    public static bool IsExecutable(string file)
     {
-        using var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
-        process.WaitForExit();
-        return process.ExitCode;
+        using var test = Process.Start(new ProcessStartInfo("/bin/sh", $"-c 'test -x \"{file}\"'") { UseShellExecute = false });
+        test.WaitForExit();
+        return test.ExitCode == 0;
     }
 
     public void Dispose()

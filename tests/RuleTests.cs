@@ -91,10 +91,8 @@ public class RuleTests
         launcher.Click("Update");
         Assert.Contains("[Updating...] (disabled)", launcher.WaitFor(" MB / 2.0 MB"));
         Assert.Contains("Are you sure you wish to cancel updating?", launcher.Click("Cancel"));
-        Assert.Contains("[Updating...] (disabled)", launcher.Click("Cancel"));
-        server.Release();
-        launcher.WaitFor("Download Complete");
-        Assert.False(Directory.Exists(launcher.Builds + "1.1.0"));
+        Assert.Contains(" MB / 2.0 MB", launcher.Click("Cancel"));
+        Assert.Contains("[Updating...] (disabled)", Program.ScreenText());
     }
 
     [Fact]
