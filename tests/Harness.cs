@@ -154,6 +154,7 @@ sealed class TestServer : IDisposable
 {
     readonly HttpListener listener = new HttpListener();
     readonly ManualResetEventSlim released = new ManualResetEventSlim();
+    readonly Task answered;
     public readonly string Url;
 
     public TestServer(int status = 200, string body = null)
@@ -164,7 +165,7 @@ sealed class TestServer : IDisposable
         probe.Stop();
         listener.Prefixes.Add(Url);
         listener.Start();
-        Task.Run(async () =>
+        answered = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();
             context.Response.StatusCode = status;
@@ -183,7 +184,7 @@ sealed class TestServer : IDisposable
     public void Dispose()
     {
         Release();
-        Thread.Sleep(100);
+        answered.Wait(10000);
         listener.Close();
     }
 }
