@@ -55,7 +55,7 @@ namespace UnityEngine
             go.destroyed = true;
             go.components.ForEach(c => c.destroyed = true);
             go.transform.SetParent(null);
-            Player.behaviours.RemoveAll(b => b.destroyed);
+            Player.Forget();
         }
 
         /// <summary> The launcher has one scene: nothing is unloaded. </summary>

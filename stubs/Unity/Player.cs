@@ -49,6 +49,14 @@ namespace UnityEngine
             pendingDestroy.Clear();
         }
 
+        /// <summary> Drops destroyed behaviours, so that a long run does not keep them. </summary>
+        internal static void Forget()
+        {
+            behaviours.RemoveAll(b => b.destroyed);
+            awoken.RemoveWhere(b => b.destroyed);
+            started.RemoveWhere(b => b.destroyed);
+        }
+
         static bool IsActive(MonoBehaviour behaviour) => behaviour && behaviour.gameObject.activeInHierarchy && awoken.Contains(behaviour);
     }
 
