@@ -77,6 +77,14 @@ sealed class Launcher : IDisposable
         }
     }
 
+    /// <summary> Points the newest build at the server's held body, clicks the button and waits until half of it is shown downloaded. </summary>
+    public string HeldDownload(TestServer server, string button)
+    {
+        Screen.KnownVersions[0].MacDownloadPath = server.Url;
+        Click(button);
+        return WaitFor(" MB / 2.0 MB");
+    }
+
     public static bool IsExecutable(string file)
     {
         using var test = Process.Start(new ProcessStartInfo("/bin/sh", $"-c 'test -x \"{file}\"'") { UseShellExecute = false });

@@ -93,9 +93,7 @@ public class JobTests
     {
         using var server = new TestServer();
         using var launcher = new Launcher();
-        launcher.Screen.KnownVersions[0].MacDownloadPath = server.Url;
-        launcher.Click("Install");
-        Assert.Contains("[Installing...] (disabled)", launcher.WaitFor(" MB / 2.0 MB"));
+        Assert.Contains("[Installing...] (disabled)", launcher.HeldDownload(server, "Install"));
         Assert.Contains("Are you sure you wish to cancel installing?", launcher.Click("Cancel"));
         Assert.Contains("[Install]", launcher.Click("Confirm"));
         server.Release();
@@ -148,9 +146,7 @@ public class JobTests
     {
         using var server = new TestServer();
         using var launcher = new Launcher();
-        launcher.Screen.KnownVersions[0].MacDownloadPath = server.Url;
-        launcher.Click("Install");
-        launcher.WaitFor(" MB / 2.0 MB");
+        launcher.HeldDownload(server, "Install");
         launcher.Click("Close");
         Assert.False(Application.isPlaying);
         Assert.Null(Object.FindObjectOfType<LauncherGameScreen>());

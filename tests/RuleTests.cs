@@ -87,9 +87,7 @@ public class RuleTests
     {
         using var server = new TestServer();
         using var launcher = new Launcher(Launcher.NewHome("1.1.0"));
-        launcher.Screen.KnownVersions[0].MacDownloadPath = server.Url;
-        launcher.Click("Update");
-        Assert.Contains("[Updating...] (disabled)", launcher.WaitFor(" MB / 2.0 MB"));
+        Assert.Contains("[Updating...] (disabled)", launcher.HeldDownload(server, "Update"));
         Assert.Contains("Are you sure you wish to cancel updating?", launcher.Click("Cancel"));
         Assert.Contains(" MB / 2.0 MB", launcher.Click("Cancel"));
         Assert.Contains("[Updating...] (disabled)", Program.ScreenText());
