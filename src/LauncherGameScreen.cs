@@ -396,48 +396,60 @@ public class LauncherGameScreen : MonoBehaviour
         if (File.Exists(buildZipPath))
             File.Delete(buildZipPath);
 
-        var response = await httpClient.GetAsync(build.MacDownloadPath, HttpCompletionOption.ResponseHeadersRead);
-        if (response.StatusCode != System.Net.HttpStatusCode.OK)
-        {
-            Debug.Log(string.Format("Failed to download build: {0}", response.StatusCode));
-            return;
-        }
-
         try
         {
-            this.downloadInProgress.TotalSize = ulong.Parse(
-                response.Content.Headers
-                .First(h => h.Key.Equals("Content-Length"))
-                .Value
-                .First());
-        }
-        catch (Exception)
-        {
-            Debug.Log("Could not find the build size for the download, but download is happening");
-        }
-
-        using (Stream fileStream = await response.Content.ReadAsStreamAsync())
-        using (Stream zipStream = File.OpenWrite(buildZipPath))
-        {
-            byte[] buffer = new byte[1024 * 1024]; // 1 MB buffer
-            int bytesRead;
-            var timer = System.DateTime.UtcNow;
-
-            while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+            var response = await httpClient.GetAsync(build.MacDownloadPath, HttpCompletionOption.ResponseHeadersRead);
+            if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
-                zipStream.Write(buffer, 0, bytesRead);
-
-                if (this.downloadInProgress == null) // Cancelled
-                {
-                    zipStream.Close();
-                    File.Delete(buildZipPath);
-                    Debug.Log("Download Cancelled");
-                    return;
-                }
-
-                this.downloadInProgress.TotalDownloaded += (ulong)bytesRead;
-                this.downloadInProgress.DownloadSpeed = ((float)this.downloadInProgress.TotalDownloaded / 1024f / 1024f) / (float)(System.DateTime.UtcNow - timer).TotalSeconds;
+                Debug.Log(string.Format("Failed to download build: {0}", response.StatusCode));
+                this.downloadInProgress = null;
+                this.downloadThread = null;
+                return;
             }
+
+            try
+            {
+                this.downloadInProgress.TotalSize = ulong.Parse(
+                    response.Content.Headers
+                    .First(h => h.Key.Equals("Content-Length"))
+                    .Value
+                    .First());
+            }
+            catch (Exception)
+            {
+                Debug.Log("Could not find the build size for the download, but download is happening");
+            }
+
+            using (Stream fileStream = await response.Content.ReadAsStreamAsync())
+            using (Stream zipStream = File.OpenWrite(buildZipPath))
+            {
+                byte[] buffer = new byte[1024 * 1024]; // 1 MB buffer
+                int bytesRead;
+                var timer = System.DateTime.UtcNow;
+
+                while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    zipStream.Write(buffer, 0, bytesRead);
+
+                    if (this.downloadInProgress == null) // Cancelled
+                    {
+                        zipStream.Close();
+                        File.Delete(buildZipPath);
+                        Debug.Log("Download Cancelled");
+                        return;
+                    }
+
+                    this.downloadInProgress.TotalDownloaded += (ulong)bytesRead;
+                    this.downloadInProgress.DownloadSpeed = ((float)this.downloadInProgress.TotalDownloaded / 1024f / 1024f) / (float)(System.DateTime.UtcNow - timer).TotalSeconds;
+                }
+            }
+        }
+        catch (Exception download_error)
+        {
+            Debug.LogError("[ERROR]: Failed to download build: " + download_error.Message + "\n" + download_error.StackTrace);
+            this.downloadInProgress = null;
+            this.downloadThread = null;
+            return;
         }
 
         Debug.Log("Download Complete");
@@ -473,6 +485,8 @@ public class LauncherGameScreen : MonoBehaviour
         catch (Exception download_error)
         {
             Debug.LogError("Failled to unpack archive: " + buildZipPath + " -> " + tempName + " \n" + download_error.Message + "\n" + download_error.StackTrace);
+            this.downloadInProgress = null;
+            this.downloadThread = null;
             return;
         }
 

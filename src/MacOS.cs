@@ -10,7 +10,7 @@ public static class MacOS {
         try {
             Process process = Process.Start(new ProcessStartInfo() {
                 FileName = "osascript",
-                Arguments = $" -e \"do shell script \\\"chmod -R +x ./\\\" with administrator privileges\"",
+                Arguments = $" -e \"on run argv\" -e \"do shell script \\\"chmod -R +x \\\" & quoted form of item 1 of argv with administrator privileges\" -e \"end run\" \"{applicationPath}/Contents/MacOS/\"",
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 WorkingDirectory = $"{applicationPath}/Contents/MacOS/"
@@ -40,7 +40,7 @@ public static class MacOS {
         try {
             Process process = Process.Start(new ProcessStartInfo() {
                 FileName = "/bin/sh",
-                Arguments = $"-c \"test -x ./ && echo true || echo false\"",
+                Arguments = $"-c \"test -x \\\"./$0\\\" && echo true || echo false\" \"{System.IO.Path.GetFileNameWithoutExtension(applicationPath)}\"",
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 WorkingDirectory = $"{applicationPath}/Contents/MacOS/"

@@ -192,7 +192,7 @@ sealed class TestServer : IDisposable
     public void Dispose()
     {
         Release();
-        answered.Wait(10000);
+        answered.ContinueWith(_ => { }).Wait(10000); // a cancelled download may close the connection mid-write
         listener.Close();
     }
 }

@@ -117,6 +117,12 @@ public class JobTests
     public void Play_ChecksTheExecutable_AndOpensTheBundle()
     {
         using var launcher = new Launcher(Launcher.NewHome("1.2.0"));
+        string game = launcher.Builds + "1.2.0/" + App;
+        File.WriteAllText(game, "");
+        Assert.Contains("Set Game Executable", launcher.Click("Play"));
+        launcher.Click("Cancel");
+        Process.Start("chmod", $"+x \"{game}\"").WaitForExit();
+        launcher.Screen.UpdateGameState();
         string screen = launcher.Click("Play");
         Assert.DoesNotContain("Set Game Executable", screen);
         // Opening the .app bundle needs macOS's open: here the call is reached and fails.

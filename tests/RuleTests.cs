@@ -2,6 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Amazon;
 using Amazon.DynamoDBv2;
@@ -73,13 +75,27 @@ public class RuleTests
     }
 
     [Fact]
-    public void AFailedDownload_LeavesNoBuild()
+    public void AFailedUnreachableOrUnreadableDownload_LeavesNoBuild_AndInstallCanBeTriedAgain()
     {
+        using var notAZip = new TestServer(body: "not a zip");
         using var launcher = new Launcher();
-        launcher.Screen.KnownVersions[0].MacDownloadPath = Launcher.Cdn + "/Builds/Mac/missing.zip";
+        string build = launcher.Screen.KnownVersions[0].MacDownloadPath;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string unreachable = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        foreach (var (path, failure) in new[] { (Launcher.Cdn + "/Builds/Mac/missing.zip", "Failed to download build: NotFound"),
+            (unreachable, "[ERROR]: Failed to download build"), (notAZip.Url, "Failled to unpack archive") })
+        {
+            launcher.Screen.KnownVersions[0].MacDownloadPath = path;
+            launcher.Click("Install");
+            launcher.WaitFor(failure);
+            launcher.WaitFor("[Install]");
+            Assert.False(Directory.Exists(launcher.Builds + "1.2.0"));
+        }
+        launcher.Screen.KnownVersions[0].MacDownloadPath = build;
         launcher.Click("Install");
-        launcher.WaitFor("Failed to download build: NotFound");
-        Assert.Empty(Directory.GetFileSystemEntries(launcher.Builds));
+        launcher.WaitFor("Set Game Executable");
     }
 
     [Fact]
