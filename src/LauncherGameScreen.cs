@@ -146,19 +146,19 @@ public class LauncherGameScreen : MonoBehaviour
         Stopwatch watch = Stopwatch.StartNew();
 
         var scanResponse = this.dynamoClient.Scan(TableName, new List<string>() {
-            "VersionNumber", // Key for Download Version
-            "PatchNotes",
-            "WhatsNew",
-            "DownloadPath",
-            "MacDownloadPath",
-            "LauncherVersion"
+            GameVersion.DynamoKeys.Version, // Key for Download Version
+            GameVersion.DynamoKeys.PatchNotes,
+            GameVersion.DynamoKeys.WhatsNew,
+            GameVersion.DynamoKeys.DownloadPath,
+            GameVersion.DynamoKeys.MacDownloadPath,
+            GameVersion.DynamoKeys.LauncherVersion
         });
 
         KnownVersions.Clear();
 
         foreach (var item in scanResponse.Items)
         {
-            string versionString = item["VersionNumber"].S;
+            string versionString = item[GameVersion.DynamoKeys.Version].S;
             string[] numbers = versionString.Split(('.'), StringSplitOptions.None);
             int versionInt = int.Parse(numbers[2]) + (100 * int.Parse(numbers[1])) + (10000 * int.Parse(numbers[0]));
 
@@ -173,11 +173,11 @@ public class LauncherGameScreen : MonoBehaviour
             {
                 VersionInt = versionInt,
                 Version = versionString,
-                PatchNotes = item["PatchNotes"].S,
-                WhatsNew = item["WhatsNew"].S,
-                DownloadPath = item["DownloadPath"].S,
-                MacDownloadPath = item.TryGetValue("MacDownloadPath", out var val) ? val.S : "",
-                LauncherVersion = item.TryGetValue("LauncherVersion", out val) && int.TryParse(val.N, out int lVer) ? lVer : 1,
+                PatchNotes = item[GameVersion.DynamoKeys.PatchNotes].S,
+                WhatsNew = item[GameVersion.DynamoKeys.WhatsNew].S,
+                DownloadPath = item[GameVersion.DynamoKeys.DownloadPath].S,
+                MacDownloadPath = item.TryGetValue(GameVersion.DynamoKeys.MacDownloadPath, out var val) ? val.S : "",
+                LauncherVersion = item.TryGetValue(GameVersion.DynamoKeys.LauncherVersion, out val) && int.TryParse(val.N, out int lVer) ? lVer : 1,
                 IsPTR = versionString.EndsWith("PTR"),
             });
         }
