@@ -495,7 +495,7 @@ public class LauncherGameScreen : MonoBehaviour
 
         mainThreadQueue.Enqueue(() =>
         {
-            Singleton<Popup_Confirmation>.Instance.Setup("Set Game Executable", "We need to set the game as executable. For this, There will be a popup from osascript (AppleScript) for authentication. Do you wish to proceed?", (agreed) =>
+            Popup_Confirmation.Instance.Setup("Set Game Executable", "We need to set the game as executable. For this, There will be a popup from osascript (AppleScript) for authentication. Do you wish to proceed?", (agreed) =>
             {
                 if (!agreed)
                     return;
@@ -503,7 +503,7 @@ public class LauncherGameScreen : MonoBehaviour
                 if (!MacOS.MakeApplicationExecutable(build.GetFullBuildPath(BuildFolderPath)))
                     mainThreadQueue.Enqueue(() =>
                     {
-                        Singleton<Popup_Confirmation>.Instance.Setup("Failed Executable", "The process failed for marking the game as executable. Please uninstall and retry the download. If this problem persists, please contact support via discord", () => { });
+                        Popup_Confirmation.Instance.Setup("Failed Executable", "The process failed for marking the game as executable. Please uninstall and retry the download. If this problem persists, please contact support via discord", () => { });
                     });
             });
         });
@@ -570,7 +570,7 @@ public class LauncherGameScreen : MonoBehaviour
 
         if (!MacOS.IsApplicationExecutable(build.GetFullBuildPath()))
         {
-            Singleton<Popup_Confirmation>.Instance.Setup("Set Game Executable", "We need to set the game as executable. For this, There will be a popup from osascript (AppleScript) for authentication. Do you wish to proceed?", (agreed) =>
+            Popup_Confirmation.Instance.Setup("Set Game Executable", "We need to set the game as executable. For this, There will be a popup from osascript (AppleScript) for authentication. Do you wish to proceed?", (agreed) =>
             {
                 if (!agreed)
                     return;
@@ -579,7 +579,7 @@ public class LauncherGameScreen : MonoBehaviour
                 {
                     mainThreadQueue.Enqueue(() =>
                     {
-                        Singleton<Popup_Confirmation>.Instance.Setup("Failed Executable", "The process failed for marking the game as executable. Please uninstall and retry the download. If this problem persists, please contact support via discord", () => { });
+                        Popup_Confirmation.Instance.Setup("Failed Executable", "The process failed for marking the game as executable. Please uninstall and retry the download. If this problem persists, please contact support via discord", () => { });
                     });
                     return;
                 }
@@ -660,7 +660,7 @@ public class LauncherGameScreen : MonoBehaviour
 
     public void DeleteGameFiles()
     {
-        Singleton<Popup_Confirmation>.Instance.Setup("Uninstall", "Are you sure you wish to uninstall the game?", (accepted) =>
+        Popup_Confirmation.Instance.Setup("Uninstall", "Are you sure you wish to uninstall the game?", (accepted) =>
         {
             if (!accepted)
                 return;
@@ -680,7 +680,7 @@ public class LauncherGameScreen : MonoBehaviour
         {
             case GameState.Installing:
                 {
-                    Singleton<Popup_Confirmation>.Instance.Setup("Cancel", "Are you sure you wish to cancel installing?", (accepted) =>
+                    Popup_Confirmation.Instance.Setup("Cancel", "Are you sure you wish to cancel installing?", (accepted) =>
                     {
                         if (!accepted)
                             return;
@@ -692,7 +692,7 @@ public class LauncherGameScreen : MonoBehaviour
 
             case GameState.Updating:
                 {
-                    Singleton<Popup_Confirmation>.Instance.Setup("Cancel", "Are you sure you wish to cancel updating?", (accepted) =>
+                    Popup_Confirmation.Instance.Setup("Cancel", "Are you sure you wish to cancel updating?", (accepted) =>
                     {
                         if (!accepted)
                             return;

@@ -4,12 +4,12 @@ public class Singleton<T> : MonoBehaviour where T : MonoBehaviour {
     public static T Instance;
 
     protected void OnAwake(T inst) {
-        if (Singleton<T>.Instance != null) {
+        if (Instance != null) {
             DestroyImmediate(inst.gameObject);
             return;
         }
 
-        Singleton<T>.Instance = inst;
+        Instance = inst;
         DontDestroyOnLoad(gameObject);
     }
 }
