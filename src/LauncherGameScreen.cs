@@ -551,11 +551,11 @@ public class LauncherGameScreen : MonoBehaviour
         for (int i = 0; i < KnownVersions.Count; ++i)
         {
             // Remove old .zip files that could have been already be deleted but not were not for whatever reason.
-            if (File.Exists(PersistentDataPath + "/Builds/" + KnownVersions[i].Version + ".zip"))
-                File.Delete(PersistentDataPath + "/Builds/" + KnownVersions[i].Version + ".zip");
+            if (File.Exists(BuildFolderPath + KnownVersions[i].Version + ".zip"))
+                File.Delete(BuildFolderPath + KnownVersions[i].Version + ".zip");
 
-            if (Directory.Exists(PersistentDataPath + "/Builds/" + KnownVersions[i].Version))
-                Directory.Delete(PersistentDataPath + "/Builds/" + KnownVersions[i].Version, true);
+            if (Directory.Exists(BuildFolderPath + KnownVersions[i].Version))
+                Directory.Delete(BuildFolderPath + KnownVersions[i].Version, true);
         }
 
         SetGameState(GameState.NotDownloaded);
