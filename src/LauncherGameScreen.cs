@@ -159,7 +159,7 @@ public class LauncherGameScreen : MonoBehaviour
         foreach (var item in scanResponse.Items)
         {
             string versionString = item[GameVersion.DynamoKeys.Version].S;
-            string[] numbers = versionString.Split(('.'), StringSplitOptions.None);
+            string[] numbers = versionString.Split('.', StringSplitOptions.None);
             int versionInt = int.Parse(numbers[2]) + (100 * int.Parse(numbers[1])) + (10000 * int.Parse(numbers[0]));
 
             if (!this.isPTRBranch && versionString.EndsWith("PTR"))
@@ -440,7 +440,7 @@ public class LauncherGameScreen : MonoBehaviour
                     }
 
                     this.downloadInProgress.TotalDownloaded += (ulong)bytesRead;
-                    this.downloadInProgress.DownloadSpeed = ((float)this.downloadInProgress.TotalDownloaded / 1024f / 1024f) / (float)(System.DateTime.UtcNow - timer).TotalSeconds;
+                    this.downloadInProgress.DownloadSpeed = (this.downloadInProgress.TotalDownloaded / 1024f / 1024f) / (float)(System.DateTime.UtcNow - timer).TotalSeconds;
                 }
             }
         }
@@ -766,9 +766,9 @@ public class LauncherGameScreen : MonoBehaviour
 
         if (this.downloadInProgress != null)
         {
-            var percent = (float)this.downloadInProgress.TotalDownloaded / (float)this.downloadInProgress.TotalSize;
+            var percent = (float)this.downloadInProgress.TotalDownloaded / this.downloadInProgress.TotalSize;
             this.ProgressFill.fillAmount = percent;
-            this.RemainingDownloadsText.text = string.Format("{0:.0} MB / {1:.0} MB", (float)this.downloadInProgress.TotalDownloaded /  1024f / 1024f, (float)this.downloadInProgress.TotalSize / 1024f / 1024f);
+            this.RemainingDownloadsText.text = string.Format("{0:.0} MB / {1:.0} MB", this.downloadInProgress.TotalDownloaded / 1024f / 1024f, this.downloadInProgress.TotalSize / 1024f / 1024f);
         }
     }
 

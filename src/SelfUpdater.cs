@@ -138,7 +138,7 @@ public class SelfUpdater : Singleton<SelfUpdater> {
         
         Debug.Log($"Running: {new FileInfo(ApplicationUpdaterPath).FullName} {command}");
         
-        Process process = Process.Start(new ProcessStartInfo() {
+        Process.Start(new ProcessStartInfo() {
             FileName = new FileInfo(ApplicationUpdaterPath).FullName,
             Arguments = command,
             UseShellExecute = true,
