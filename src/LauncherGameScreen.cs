@@ -389,8 +389,8 @@ public class LauncherGameScreen : MonoBehaviour
         }
 
         // Create Base So that we guarantee its existance
-        DirectoryInfo fInfo = new FileInfo(buildFolderPath).Directory;
-        Directory.CreateDirectory(fInfo.FullName);
+        DirectoryInfo baseDirectory = new FileInfo(buildFolderPath).Directory;
+        Directory.CreateDirectory(baseDirectory.FullName);
 
         // Delete Zip Folder if it happens to already be there
         if (File.Exists(buildZipPath))
@@ -464,15 +464,15 @@ public class LauncherGameScreen : MonoBehaviour
             }
         }
 
-        var tempName = new DirectoryInfo(buildFolderPath).Parent.FullName;
+        var extractFolderPath = new DirectoryInfo(buildFolderPath).Parent.FullName;
 
         try
         {
             switch (build.LauncherVersion)
             {
                 case 1:
-                    ZipFile.ExtractToDirectory(buildZipPath, tempName);
-                    Directory.Move(Directory.GetDirectories(tempName)[0], buildFolderPath);
+                    ZipFile.ExtractToDirectory(buildZipPath, extractFolderPath);
+                    Directory.Move(Directory.GetDirectories(extractFolderPath)[0], buildFolderPath);
                     break;
 
                 case 2:
@@ -482,9 +482,9 @@ public class LauncherGameScreen : MonoBehaviour
 
             File.Delete(buildZipPath);
         }
-        catch (Exception download_error)
+        catch (Exception unpack_error)
         {
-            Debug.LogError("Failled to unpack archive: " + buildZipPath + " -> " + tempName + " \n" + download_error.Message + "\n" + download_error.StackTrace);
+            Debug.LogError("Failled to unpack archive: " + buildZipPath + " -> " + extractFolderPath + " \n" + unpack_error.Message + "\n" + unpack_error.StackTrace);
             this.downloadInProgress = null;
             this.downloadThread = null;
             return;
