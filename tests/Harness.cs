@@ -64,11 +64,12 @@ sealed class Launcher : IDisposable
         return Program.ScreenText();
     }
 
-    /// <summary> Runs frames until the screen or the log shows the text. </summary>
-    public string WaitFor(string text, double seconds = 10)
+    /// <summary> Runs frames, each after eachFrame if given, until the screen or the log shows the text. </summary>
+    public string WaitFor(string text, double seconds = 10, Action eachFrame = null)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(15))
         {
+            eachFrame?.Invoke();
             Player.RunFrame();
             string screen = Program.ScreenText();
             if (screen.Contains(text) || Log.Contains(text))

@@ -90,7 +90,7 @@ public class RuleTests
             launcher.Screen.KnownVersions[0].MacDownloadPath = path;
             launcher.Click("Install");
             launcher.WaitFor(failure);
-            launcher.WaitFor("[Install]");
+            launcher.WaitFor("[Install]", eachFrame: launcher.Screen.UpdateGameState); // as the 5-second check does
             Assert.False(Directory.Exists(launcher.Builds + "1.2.0"));
         }
         launcher.Screen.KnownVersions[0].MacDownloadPath = build;
