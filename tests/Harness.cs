@@ -166,12 +166,19 @@ sealed class TestServer : IDisposable
     readonly Task answered;
     public readonly string Url;
 
-    public TestServer(int status = 200, string body = null)
+    /// <summary> An address on 127.0.0.1 with a port that nothing listens on now. </summary>
+    public static string FreeUrl()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        string url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
         probe.Stop();
+        return url;
+    }
+
+    public TestServer(int status = 200, string body = null)
+    {
+        Url = FreeUrl();
         listener.Prefixes.Add(Url);
         listener.Start();
         answered = Task.Run(async () =>

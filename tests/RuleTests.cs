@@ -2,8 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Amazon;
 using Amazon.DynamoDBv2;
@@ -80,12 +78,8 @@ public class RuleTests
         using var notAZip = new TestServer(body: "not a zip");
         using var launcher = new Launcher();
         string build = launcher.Screen.KnownVersions[0].MacDownloadPath;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        string unreachable = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
         foreach (var (path, failure) in new[] { (Launcher.Cdn + "/Builds/Mac/missing.zip", "Failed to download build: NotFound"),
-            (unreachable, "[ERROR]: Failed to download build"), (notAZip.Url, "Failled to unpack archive") })
+            (TestServer.FreeUrl(), "[ERROR]: Failed to download build"), (notAZip.Url, "Failled to unpack archive") })
         {
             launcher.Screen.KnownVersions[0].MacDownloadPath = path;
             launcher.Click("Install");
